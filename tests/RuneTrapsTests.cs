@@ -187,10 +187,10 @@ public class RuneTrapsTests : IDisposable
         Run("wait 0.6");
         Assert.Equal(140f, Creature("Wolf").m_health);
 
-        Run("press V", "press V", "press V", "press V", "aim 0 16", "attack", "spawn Near 5 16 noai", "spawn Far 8 16 noai", "wait 1.5");
+        Run("press V", "press V", "press V", "press V", "aim 0 16", "attack", "spawn Near 1 16 noai", "spawn Mid 5 16 noai", "spawn Far 8 16 noai", "wait 1.5");
         Assert.Equal(200f, Creature("Near").m_health);
-        Run("spawn Boar 1 16", "wait 0.2");
-        Assert.Equal(80f, Creature("Near").m_health);
+        Run("spawn Boar 0 16", "wait 0.2");
+        Assert.Equal(80f, Creature("Mid").m_health);
         Assert.Equal(200f, Creature("Far").m_health);
     }
 
@@ -217,6 +217,8 @@ public class RuneTrapsTests : IDisposable
         Run("upgrade", "upgrade");
         Assert.Contains("piece_magetable asks for quality 5: Eitr x10, BlackCore x2, Carapace x8", Run("upgrade"));
         Assert.Equal(5, _host.Player.GetCurrentWeapon().m_quality);
+        // Other requirements keep the game's rule.
+        Assert.Equal(4, new Piece.Requirement { m_amount = 5, m_amountPerLevel = 2 }.GetAmount(3));
     }
 
     [Fact]
