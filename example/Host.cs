@@ -118,7 +118,7 @@ public class Host
         return c;
     }
 
-    public static ItemDrop.ItemData NewItem(string prefab, int quality)
+    private static ItemDrop.ItemData NewItem(string prefab, int quality)
     {
         var item = PrefabManager.Instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_quality = quality;

@@ -81,11 +81,9 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
-            Tags = tags;
         }
 
         public string Description { get; }
-        public object[] Tags { get; }
     }
 
     public class ConfigEntry<T>
@@ -94,15 +92,12 @@ namespace BepInEx.Configuration
         private readonly string _section, _key;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, ConfigDescription description)
+        internal ConfigEntry(ConfigFile file, string section, string key)
         {
             _file = file;
             _section = section;
             _key = key;
-            Description = description;
         }
-
-        public ConfigDescription Description { get; }
 
         public T Value
         {
@@ -151,7 +146,7 @@ namespace BepInEx.Configuration
                 value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), saved) : Convert.ChangeType(saved, typeof(T), CultureInfo.InvariantCulture));
             }
             _descriptions[section + "\n" + key] = configDescription?.Description;
-            return new ConfigEntry<T>(this, section, key, configDescription) { Value = value };
+            return new ConfigEntry<T>(this, section, key) { Value = value };
         }
 
         internal void Set(string section, string key, object value)

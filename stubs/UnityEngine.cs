@@ -88,10 +88,6 @@ namespace UnityEngine
         private bool _active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -706,7 +702,6 @@ namespace UnityEngine
         public void SetFloat(string n, float v) => _props[n] = v;
         public void SetColor(string n, Color c) => _props[n] = c;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Renderer : Component

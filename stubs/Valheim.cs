@@ -18,7 +18,6 @@ public struct ZDOID
 
     public long UserID { get; }
     public uint ID { get; }
-    public override string ToString() => UserID + ":" + ID;
 }
 
 // A networked object's data. This peer is session 1; another owner means another peer runs it.
