@@ -96,7 +96,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -630,9 +629,10 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public Color32[] pixels { get; private set; }
-
-        public void SetPixels32(Color32[] colors) => pixels = colors;
+        // Pixels only matter to a renderer, and there is none here.
+        public void SetPixels32(Color32[] colors)
+        {
+        }
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -649,12 +649,6 @@ namespace UnityEngine
                 var image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
                 tex.width = image.Width;
                 tex.height = image.Height;
-                var px = new Color32[image.Width * image.Height];
-                for (int i = 0; i < px.Length; i++)
-                {
-                    px[i] = new Color32(image.Data[i * 4], image.Data[i * 4 + 1], image.Data[i * 4 + 2], image.Data[i * 4 + 3]);
-                }
-                tex.SetPixels32(px);
                 return true;
             }
             catch (Exception)
