@@ -86,21 +86,21 @@ namespace RuneTraps
             };
         }
 
-        private static ConfigEntry<float> B(ConfigFile cfg, string section, string key, float def, string desc)
+        private static ConfigEntry<float> BindAdmin(ConfigFile cfg, string section, string key, float def, string desc)
         {
             return cfg.Bind(section, key, def, new ConfigDescription(desc, null, new ConfigurationManagerAttributes()));
         }
 
         private static void Bind(ConfigFile cfg, RuneKind k)
         {
-            string s = "2 - Runa " + k.Id;
-            k.Fire = B(cfg, s, "DanoDeFogo", k.DefFire, "Dano de fogo base.");
-            k.Frost = B(cfg, s, "DanoDeGelo", k.DefFrost, "Dano de gelo base (também deixa o inimigo lento).");
-            k.Lightning = B(cfg, s, "DanoDeRaio", k.DefLightning, "Dano de relâmpago base.");
-            k.Poison = B(cfg, s, "DanoDeVeneno", k.DefPoison, "Dano de veneno base (continua causando dano com o tempo).");
-            k.Blunt = B(cfg, s, "DanoContundente", k.DefBlunt, "Dano contundente base.");
-            k.Radius = B(cfg, s, "RaioDaExplosao", k.DefRadius, "Raio (m) do dano quando a runa explode.");
-            k.Push = B(cfg, s, "ForcaDeEmpurrao", k.DefPush, "Empurrão aplicado aos inimigos atingidos.");
+            string section = "2 - Runa " + k.Id;
+            k.Fire = BindAdmin(cfg, section, "DanoDeFogo", k.DefFire, "Dano de fogo base.");
+            k.Frost = BindAdmin(cfg, section, "DanoDeGelo", k.DefFrost, "Dano de gelo base (também deixa o inimigo lento).");
+            k.Lightning = BindAdmin(cfg, section, "DanoDeRaio", k.DefLightning, "Dano de relâmpago base.");
+            k.Poison = BindAdmin(cfg, section, "DanoDeVeneno", k.DefPoison, "Dano de veneno base (continua causando dano com o tempo).");
+            k.Blunt = BindAdmin(cfg, section, "DanoContundente", k.DefBlunt, "Dano contundente base.");
+            k.Radius = BindAdmin(cfg, section, "RaioDaExplosao", k.DefRadius, "Raio (m) do dano quando a runa explode.");
+            k.Push = BindAdmin(cfg, section, "ForcaDeEmpurrao", k.DefPush, "Empurrão aplicado aos inimigos atingidos.");
         }
     }
 }
