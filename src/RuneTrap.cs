@@ -257,11 +257,11 @@ namespace RuneTraps
             _firedAt = Time.time;
 
             float mult = zdo.GetFloat(KeyMult, 1f);
-            long idA = zdo.GetLong(KeyCasterUser, 0L);
-            long idB = zdo.GetLong(KeyCasterId, 0L);
+            long casterUser = zdo.GetLong(KeyCasterUser, 0L);
+            long casterId = zdo.GetLong(KeyCasterId, 0L);
             // The caster id is stored as two longs; the second is narrowed back to the uint part
             // of the ZDOID.
-            var attacker = new ZDOID(idA, (uint)idB);
+            var attacker = new ZDOID(casterUser, (uint)casterId);
             var center = transform.position;
             float radius = _kind.Radius.Value;
 
