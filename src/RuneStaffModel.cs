@@ -322,35 +322,34 @@ namespace RuneTraps
             // Measure the vanilla model's longest axis and its center in root-local coordinates,
             // then place the new model along that axis.
             var size = vanilla.Max - vanilla.Min;
-            var c = (vanilla.Max + vanilla.Min) * 0.5f;
-            // thin ends up as the longest axis; ties keep y. For example, size (0.1, 1.8, 0.1)
+            var center = (vanilla.Max + vanilla.Min) * 0.5f;
+            // longAxis ends up as the longest axis; ties keep y. For example, size (0.1, 1.8, 0.1)
             // gives 1.
-            int thin = 1;
-            if (size.x > size[thin]) thin = 0;
-            if (size[2] > size[thin]) thin = 2;
+            int longAxis = 1;
+            if (size.x > size[longAxis]) longAxis = 0;
+            if (size[2] > size[longAxis]) longAxis = 2;
             // Which way the tip points along that axis.
-            var midThin = c[thin];
             // The tip points toward the side the center sits on. The -0.02 tolerance counts a
             // center of -0.01 as positive; -0.3 gives -1.
-            var signTip = midThin >= -0.02f ? 1f : -1f;
+            var signTip = center[longAxis] >= -0.02f ? 1f : -1f;
             if (FlipHead.Value)
             {
                 signTip = -signTip;
             }
-            var tipDirLocal = Vector3.zero; tipDirLocal[thin] = signTip;
+            var tipDirLocal = Vector3.zero; tipDirLocal[longAxis] = signTip;
 
             // The imported mesh's length lies along its local Y, and the rotation below maps Y
             // onto tipDirLocal.
             float meshLen = mesh.bounds.size.y;
             // BaseScale: the new cajado is 25% smaller than the original.
-            float baseScale = (size[thin] > 0.1f ? size[thin] : 1.8f) / meshLen * BaseScale * SizeFactor.Value;
+            float scale = (size[longAxis] > 0.1f ? size[longAxis] : 1.8f) / meshLen * BaseScale * SizeFactor.Value;
 
             var obj = new GameObject("RuneStaffModel");
             obj.transform.SetParent(parent, false);
             obj.transform.localRotation = Quaternion.FromToRotation(Vector3.up, tipDirLocal);
-            obj.transform.localScale = Vector3.one * baseScale;
-            // c is in root space; going through world space lets parent differ from root.
-            var worldCenter = root.TransformPoint(c);
+            obj.transform.localScale = Vector3.one * scale;
+            // center is in root space; going through world space lets parent differ from root.
+            var worldCenter = root.TransformPoint(center);
             obj.transform.localPosition = parent.InverseTransformPoint(worldCenter);
 
             var mf = obj.AddComponent<MeshFilter>();
