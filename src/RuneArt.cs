@@ -10,10 +10,10 @@ namespace RuneTraps
     internal static class RuneArt
     {
         /// <summary>
-        /// Also used by RuneStaffModel's own prefix, so both loaders expect art under the same
+        /// Also used by RuneStaffModel, so both loaders expect art under the same
         /// namespace folder.
         /// </summary>
-        private const string ResourcePrefix = "RuneTraps.Assets.";
+        internal const string ResourcePrefix = "RuneTraps.Assets.";
         private static Mesh _quad;
         private static MethodInfo _loadImage;
 

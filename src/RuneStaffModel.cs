@@ -13,7 +13,6 @@ namespace RuneTraps
     // It replaces the staff prefab's visuals.
     internal static class RuneStaffModel
     {
-        private const string Prefix = "RuneTraps.Assets.";
         /// <summary>
         /// 0.75 makes the new staff 25% shorter than the measured vanilla one.
         /// </summary>
@@ -41,7 +40,7 @@ namespace RuneTraps
 
         private static byte[] ReadResource(string file)
         {
-            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(Prefix + file))
+            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(RuneArt.ResourcePrefix + file))
             {
                 if (s == null)
                 {
